@@ -1,0 +1,11 @@
+// Stand-in for the Unity engine: only Debug.Log, which the plugin calls. It writes to the console.
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static void Log(object message)
+        {
+            System.Console.WriteLine(message);
+        }
+    }
+}
