@@ -54,6 +54,7 @@ namespace MelteVia
                 _player = __0 as Player;
                 if (_player != null)
                 {
+                    _ok = true;
                     _inventory = _player.GetInventory();
                 }
                 else
@@ -175,6 +176,11 @@ namespace MelteVia
 
                 for (var i = 0; i < _itemList.Count; i++)
                 {
+                    // Skips a stack that an earlier round already selected.
+                    if (System.Array.IndexOf(_maybe_items, _itemList[i], 0, _maybe_items_count) >= 0)
+                    {
+                        continue;
+                    }
                     string _name = _itemList[i].m_shared.m_name;
                     _dic[_name].stack = _itemList[i].m_stack;
 
@@ -220,8 +226,7 @@ namespace MelteVia
                 if (player_can_add_item)
                 {
                     _inventoryP.AddItem(_maybe_items[i]);
-                    // Removes the item from the grave only when it is still there, so a stack that
-                    // has already been moved is not removed twice.
+                    // Removes the item from the grave only when it is still there.
                     if (_inventoryG.ContainsItem(_maybe_items[i]))
                     {
                         _inventoryG.RemoveItem(_maybe_items[i]);
