@@ -138,7 +138,8 @@ namespace MelteVia
         /// </summary>
         static void moveGraveInventory(Inventory _inventoryG, Inventory _inventoryP, float _max_weight)
         {
-            var _maybe_items = new ItemDrop.ItemData[50];
+            // Each grave stack is selected at most once, so the grave's stack count bounds the list.
+            var _maybe_items = new ItemDrop.ItemData[_inventoryG.GetAllItems().Count];
             int _maybe_items_count = 0;
 
             float _inv_player_weight = _inventoryP.GetTotalWeight();
@@ -241,7 +242,8 @@ namespace MelteVia
         /// </summary>
         static void moveGraveInventory_X1(Inventory _inventoryG, Inventory _inventoryP, float _max_weight)
         {
-            var _maybe_items = new ItemDrop.ItemData[50];
+            // Each grave stack is selected at most once, so the grave's stack count bounds the list.
+            var _maybe_items = new ItemDrop.ItemData[_inventoryG.GetAllItems().Count];
             int _maybe_items_count = 0;
 
             float _inv_player_weight = _inventoryP.GetTotalWeight();
@@ -273,6 +275,10 @@ namespace MelteVia
                 }
                 foreach (var _item in _inventoryG.GetAllItems())
                 {
+                    if (System.Array.IndexOf(_maybe_items, _item, 0, _maybe_items_count) >= 0)
+                    {
+                        continue;
+                    }
                     string _name = _item.m_shared.m_name;
                     _dic[_name].stack = _item.m_stack;
 

@@ -164,4 +164,20 @@ public class GraveAutoTakeAllTests
         Assert.Equal(280, player.GetInventory().GetTotalWeight());
         Assert.Empty(grave.GetAllItems());
     }
+
+    [Fact]
+    public void TakeAll_SelectsMoreThanFiftyGraveStacks_AndTakesWhatThePlayerHasRoomFor()
+    {
+        Player player = new Player();
+        Inventory grave = new Inventory("Grave", 8, 8);
+        for (int i = 0; i < 60; i++)
+        {
+            Put(grave, "Rock", 1, 1, 0);
+        }
+
+        Open(player, grave);
+
+        Assert.Equal(32, player.GetInventory().GetAllItems().Count);
+        Assert.Equal(28, grave.GetAllItems().Count);
+    }
 }
