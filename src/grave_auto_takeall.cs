@@ -78,14 +78,14 @@ namespace MelteVia
         /// </summary>
         static void sortInventory(Inventory _inventory)
         {
-            // Created once, outside the rounds, so target slots and running totals carry over from
-            // one pass to the next.
+            // Holds, by name, the target slot and the count of the stack in it.
             System.Collections.Generic.Dictionary<string, MyClass> _dic = new System.Collections.Generic.Dictionary<string, MyClass>();
 
-            // Five passes, each starting from a fresh item list. Moves made in one pass change the
-            // grid, and later passes can merge what the earlier ones left over.
+            // Five passes, each starting from a fresh item list and fresh targets. Moves made in one
+            // pass change the grid, and later passes can merge what the earlier ones left over.
             for (var _round = 0; _round < 5; _round++)
             {
+                _dic.Clear();
                 System.Collections.Generic.List<ItemDrop.ItemData> _itemList = _inventory.GetAllItems();
 
                 for (var i = 0; i < _itemList.Count; i++)
@@ -98,20 +98,21 @@ namespace MelteVia
                         {
                             continue;
                         }
-                        _dic[_name].stack += _itemList[i].m_stack;
-
-                        // This is the amount requested from this stack. For example, with max 50
-                        // and this stack at 20, _diff is 30, which is more than the stack holds.
-                        int _diff = System.Math.Abs(_dic[_name].max - _itemList[i].m_stack);
+                        // This is the amount moved from this stack: the target's free room, at most
+                        // the whole stack. For example, with max 50, the target at 40 and this stack
+                        // at 20, _diff is 10.
+                        int _diff = System.Math.Min(_dic[_name].max - _dic[_name].stack, _itemList[i].m_stack);
                         if (_diff > 0)
                         {
                             _inventory.MoveItemToThis(_inventory, _itemList[i], _diff, _dic[_name].x, _dic[_name].y);
+                            _dic[_name].stack += _diff;
                         }
 
-                        // Once the running total reaches the stack limit, this item's slot becomes
+                        // Once the target is full, this item's slot, with what is left in it, becomes
                         // the new target for any further stacks of the same name.
-                        if (_dic[_name].stack >= _dic[_name].max)
+                        if (_dic[_name].stack >= _dic[_name].max && _itemList[i].m_stack > 0)
                         {
+                            _dic[_name].stack = _itemList[i].m_stack;
                             _dic[_name].x = _itemList[i].m_gridPos.x;
                             _dic[_name].y = _itemList[i].m_gridPos.y;
                         }
