@@ -336,7 +336,8 @@ namespace MelteVia
         {
             /// <summary>
             /// Runs after every container interaction and returns the original result unchanged.
-            /// Only containers whose inventory is named "Grave" are processed.
+            /// Only containers whose inventory is named "Grave", and that the interaction opened,
+            /// are processed.
             /// </summary>
             static bool Postfix(bool __result, ref Inventory ___m_inventory)
             {
@@ -346,7 +347,7 @@ namespace MelteVia
                 UnityEngine.Debug.Log(___m_inventory.GetName() ?? "");
                 if (___m_inventory.GetName() == "Grave")
                 {
-                    if (_ok)
+                    if (_ok && __result)
                     {
                         // The player inventory is sorted before the grave, so merged stacks free
                         // up slots before CanAddItem checks for space.
