@@ -27,7 +27,7 @@ namespace MelteVia
             _harmony.PatchAll();
         }
 
-        public class MyClass
+        public class StackInfo
         {
             public int stack = 0;
             public int max = 0;
@@ -79,7 +79,7 @@ namespace MelteVia
         static void sortInventory(Inventory _inventory)
         {
             // Holds, by name, the target slot and the count of the stack in it.
-            System.Collections.Generic.Dictionary<string, MyClass> _dic = new System.Collections.Generic.Dictionary<string, MyClass>();
+            System.Collections.Generic.Dictionary<string, StackInfo> _dic = new System.Collections.Generic.Dictionary<string, StackInfo>();
 
             // Five passes, each starting from a fresh item list and fresh targets. Moves made in one
             // pass change the grid, and later passes can merge what the earlier ones left over.
@@ -119,7 +119,7 @@ namespace MelteVia
                     }
                     else
                     {
-                        _dic[_name] = new MyClass()
+                        _dic[_name] = new StackInfo()
                         {
                             stack = _itemList[i].m_stack,
                             max = _itemList[i].m_shared.m_maxStackSize,
@@ -147,7 +147,7 @@ namespace MelteVia
 
             // Caches the per-unit weight for each item name. The selection loop below depends on
             // every grave item name being present here.
-            System.Collections.Generic.Dictionary<string, MyClass> _dic = new System.Collections.Generic.Dictionary<string, MyClass>();
+            System.Collections.Generic.Dictionary<string, StackInfo> _dic = new System.Collections.Generic.Dictionary<string, StackInfo>();
             System.Collections.Generic.List<ItemDrop.ItemData> _itemListG = _inventoryG.GetAllItems();
             for (var i = 0; i < _itemListG.Count; i++)
             {
@@ -155,7 +155,7 @@ namespace MelteVia
 
                 if (!_dic.ContainsKey(_name))
                 {
-                    _dic[_name] = new MyClass();
+                    _dic[_name] = new StackInfo();
                     _dic[_name].stack = _itemListG[i].m_stack;
                     _dic[_name].max = _itemListG[i].m_shared.m_maxStackSize;
                     _dic[_name].x = _itemListG[i].m_gridPos.x;
@@ -249,14 +249,14 @@ namespace MelteVia
 
             float _inv_player_weight = _inventoryP.GetTotalWeight();
 
-            System.Collections.Generic.Dictionary<string, MyClass> _dic = new System.Collections.Generic.Dictionary<string, MyClass>();
+            System.Collections.Generic.Dictionary<string, StackInfo> _dic = new System.Collections.Generic.Dictionary<string, StackInfo>();
             foreach (var _item in _inventoryG.GetAllItems())
             {
                 string _name = _item.m_shared.m_name;
 
                 if (!_dic.ContainsKey(_name))
                 {
-                    _dic[_name] = new MyClass();
+                    _dic[_name] = new StackInfo();
                     _dic[_name].stack = _item.m_stack;
                     _dic[_name].max = _item.m_shared.m_maxStackSize;
                     _dic[_name].x = _item.m_gridPos.x;
