@@ -241,7 +241,7 @@ namespace MelteVia
         /// Same selection as moveGraveInventory, but it adds and removes each candidate without
         /// checking free space or whether the grave still holds it.
         /// </summary>
-        static void moveGraveInventory_X1(Inventory _inventoryG, Inventory _inventoryP, float _max_weight)
+        static void moveGraveInventoryUnchecked(Inventory _inventoryG, Inventory _inventoryP, float _max_weight)
         {
             // Each grave stack is selected at most once, so the grave's stack count bounds the list.
             var _maybe_items = new ItemDrop.ItemData[_inventoryG.GetAllItems().Count];
